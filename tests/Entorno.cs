@@ -1,0 +1,45 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using EcfQuickBooks;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace EcfQuickBooks.Tests
+{
+    /// <summary>
+    /// Cada prueba: su carpeta de configuración, una copia de la compañía de ejemplo
+    /// (QBXMLRP2_COMPANY) y una pasarela de pruebas nueva en 127.0.0.1.
+    /// </summary>
+    public abstract class Entorno : IDisposable
+    {
+        protected readonly string Carpeta = Path.Combine(Path.GetTempPath(), "ecf-test-" + Guid.NewGuid().ToString("N"));
+        protected readonly string Compania;
+        protected readonly Config Cfg;
+        readonly Pasarela.Servidor pasarela;
+
+        protected Entorno()
+        {
+            Directory.CreateDirectory(Carpeta);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Carpeta);
+            Compania = Path.Combine(Carpeta, "company.xml");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "company.xml"), Compania);
+            Environment.SetEnvironmentVariable("QBXMLRP2_COMPANY", Compania);
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int puerto = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            pasarela = new Pasarela.Servidor(puerto, "demo", "clave-demo");
+            pasarela.Iniciar();
+            Cfg = new Config { Servidor = "http://127.0.0.1:" + puerto, Usuario = "demo", Clave = "clave-demo" };
+        }
+
+        public void Dispose()
+        {
+            pasarela.Dispose();
+            Environment.SetEnvironmentVariable("QBXMLRP2_COMPANY", null);
+        }
+    }
+}
