@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using EcfQuickBooks;
@@ -34,6 +36,26 @@ namespace EcfQuickBooks.Tests
             pasarela = new Pasarela.Servidor(puerto, "demo", "clave-demo");
             pasarela.Iniciar();
             Cfg = new Config { Servidor = "http://127.0.0.1:" + puerto, Usuario = "demo", Clave = "clave-demo" };
+        }
+
+        /// <summary>Emite en vivo la transacción con ese número, como MainForm.Emitir.</summary>
+        protected QbTxnRow EmitirEnVivo(string refNumber)
+        {
+            using (var qb = new QuickBooksSession())
+            {
+                qb.Open();
+                var r = QbQueries.ListTxns(qb, "2026-01-01", "2026-12-31").Single(x => x.RefNumber == refNumber);
+                var full = QbQueries.FullTxn(qb, r.Type, r.TxnId);
+                var c = QbQueries.Customer(qb, QbQueries.Text(full.Rs, r.Type + "Ret/CustomerRef/ListID"));
+                var api = new EcfApi(Cfg);
+                var res = api.Emitir(r.Type, r.TxnId, full.RawXml, c.Ok ? c.RawXml : null);
+                Assert.Equal("emitted", res["resultado"]);
+                EcfApi.Apply(r, (Dictionary<string, object>)res["documento"]);
+                var w = QbQueries.WriteOther(qb, r.Type, r.TxnId, QbQueries.Text(full.Rs, r.Type + "Ret/EditSequence"), r.ValorOther);
+                Assert.True(w.Ok);
+                api.MarcarEscrito(r.Type, r.TxnId, r.ValorOther);
+                return r;
+            }
         }
 
         public void Dispose()
