@@ -298,11 +298,10 @@ namespace EcfQuickBooks
             return Separados(Texto(File.ReadAllBytes(path)), ext == ".txt" ? '\t' : ',');
         }
 
-        // UTF-8 con o sin BOM (o UTF-16 con BOM, el "Texto Unicode" de Excel); si no, Windows-1252.
+        // UTF-8 con o sin BOM; si no, Windows-1252.
         static string Texto(byte[] b)
         {
             if (b.Length >= 3 && b[0] == 0xEF && b[1] == 0xBB && b[2] == 0xBF) return Encoding.UTF8.GetString(b, 3, b.Length - 3);
-            if (b.Length >= 2 && b[0] == 0xFF && b[1] == 0xFE) return Encoding.Unicode.GetString(b, 2, b.Length - 2);
             try { return new UTF8Encoding(false, true).GetString(b); }
             catch (DecoderFallbackException) { return Encoding.GetEncoding(1252).GetString(b); }
         }
