@@ -62,6 +62,7 @@ namespace EcfQuickBooks.Tests
         {
             pasarela.Dispose();
             Environment.SetEnvironmentVariable("QBXMLRP2_COMPANY", null);
+            try { Directory.Delete(Carpeta, true); } catch (IOException) { }
         }
     }
 }
