@@ -23,7 +23,7 @@ namespace EcfQuickBooks
     /// </summary>
     public static class ImportadorQb
     {
-        // Columnas del reporte, con sus nombres en español e inglés. Las 12 primeras son obligatorias.
+        // Columnas del reporte, con sus nombres en español e inglés.
         static readonly string[][] ColTxn =
         {
             new[] { "Tipo", "Type" }, new[] { "Fecha", "Date" }, new[] { "Núm", "Num" }, new[] { "Nombre", "Name" },
@@ -33,7 +33,7 @@ namespace EcfQuickBooks
             new[] { "Fecha de vencimiento", "Due Date" }, new[] { "Memo" }, new[] { "P. O. #" }
         };
         const int Tipo = 0, Fecha = 1, Num = 2, Nombre = 3, Art = 4, Desc = 5, Cant = 6, Precio = 7, Importe = 8,
-            Codigo = 9, Terminos = 10, Vence = 11, Memo = 12, Po = 13, Obligatorias = 12;
+            Codigo = 9, Terminos = 10, Vence = 11, Memo = 12, Po = 13;
 
         // Columnas de la lista de contactos de clientes.
         static readonly string[][] ColCli =
@@ -73,11 +73,6 @@ namespace EcfQuickBooks
 
         static void Transacciones(List<string[]> filas, int desde, int[] c, string archivo, ResultadoImportacion res)
         {
-            var faltan = new List<string>();
-            for (int k = 0; k < Obligatorias; k++) if (c[k] < 0) faltan.Add(ColTxn[k][0]);
-            if (faltan.Count > 0)
-                throw new Exception("Al reporte «" + archivo + "» le faltan las columnas " + string.Join(", ", faltan) + " (vea \"Cómo exportar\").");
-
             // dd/MM/yyyy solo cuando algún día mayor que 12 lo muestra; si no, MM/dd/yyyy como escribe QuickBooks.
             bool diaPrimero = false;
             for (int i = desde; i < filas.Count; i++)
@@ -207,8 +202,6 @@ namespace EcfQuickBooks
                 Ref(sb, "SalesTaxCodeRef", l.TaxCode);
                 sb.Append("</").Append(a.Type).Append("LineRet>");
             }
-            // Subtotal también, porque la factura en vivo no trae TotalAmount.
-            E(sb, "Subtotal", Dinero(a.Total - a.TaxTotal));
             E(sb, "SalesTaxTotal", Dinero(a.TaxTotal));
             E(sb, "TotalAmount", Dinero(a.Total));
             return sb.Append("</").Append(a.Type).Append("Ret>").ToString();

@@ -23,7 +23,7 @@ namespace Pasarela
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
         public string TxnType, TxnId, Estado = "ERROR_VALIDACION", Error = "", Encf = "", Codigo = "", FechaFirma = "", Correo = "";
-        public string FechaEmision, Comprador, RncComprador, NcfModificado = "", FechaNcfModificado = "";
+        public string FechaEmision, Comprador, RncComprador, NcfModificado = "";
         public int Tipo;
         public bool Escrito;
         public decimal Gravado, Exento, Itbis, Total;
@@ -80,13 +80,9 @@ namespace Pasarela
                 foreach (XmlNode n in t.SelectNodes("LinkedTxn/TxnID"))
                 {
                     var o = emitido(vinculada = n.InnerText);
-                    if (o != null) { NcfModificado = o.Encf; FechaNcfModificado = o.FechaEmision; break; }
+                    if (o != null) { NcfModificado = o.Encf; break; }
                 }
-                if (NcfModificado == "")
-                {
-                    NcfModificado = Texto(t, "NcfModificado").Trim().ToUpperInvariant();
-                    FechaNcfModificado = Fecha(Texto(t, "FechaNcfModificado"));
-                }
+                if (NcfModificado == "") NcfModificado = Texto(t, "NcfModificado").Trim().ToUpperInvariant();
                 if (NcfModificado == "")
                     error = vinculada != "" ? "La factura vinculada (TxnID " + vinculada + ") no tiene e-CF emitido: emítala antes que la nota de crédito."
                         : "La nota de crédito no indica la factura que modifica (e-NCF modificado).";
@@ -110,9 +106,9 @@ namespace Pasarela
         {
             var c = new Dictionary<string, object>
             {
-                { "txnType", TxnType }, { "txnId", TxnId }, { "estado", Estado }, { "encf", Encf }, { "codigoSeguridad", Codigo },
+                { "estado", Estado }, { "encf", Encf }, { "codigoSeguridad", Codigo },
                 { "error", Error }, { "valorOther", Aceptado ? Encf : "" }, { "imprimible", Aceptado },
-                { "escritoEnQuickBooks", Escrito }, { "ecfTipo", Tipo }, { "fechaFirma", FechaFirma }
+                { "escritoEnQuickBooks", Escrito }, { "ecfTipo", Tipo }
             };
             if (Correo != "") c["correoEnviado"] = new Dictionary<string, object> { { "a", Correo } };
             return c;
@@ -129,11 +125,11 @@ namespace Pasarela
                 { "simulado", true }, { "nombreComercial", "Comercial de Pruebas" }, { "razonEmisor", Razon }, { "rncEmisor", Rnc },
                 { "direccionEmisor", "Av. 27 de Febrero 100, Santo Domingo" }, { "sucursal", "Principal" },
                 { "tipoNombre", Tipo == 31 ? "Factura de Crédito Fiscal Electrónica" : Tipo == 34 ? "Nota de Crédito Electrónica" : "Factura de Consumo Electrónica" },
-                { "ecfTipo", Tipo }, { "encf", Encf }, { "fechaEmision", FechaEmision },
+                { "encf", Encf }, { "fechaEmision", FechaEmision },
                 { "vencimientoSecuencia", Tipo == 31 ? "31-12-" + (DateTime.Today.Year + 1) : "" },
                 { "razonComprador", Comprador }, { "rncComprador", RncComprador }, { "ncfModificado", NcfModificado },
-                { "fechaNcfModificado", FechaNcfModificado }, { "montoGravado", Gravado }, { "montoExento", Exento }, { "itbis", Itbis },
-                { "montoTotal", Total }, { "codigoSeguridad", Codigo }, { "fechaFirma", FechaFirma }, { "items", items }, { "urlQr", url }
+                { "montoGravado", Gravado }, { "montoExento", Exento }, { "itbis", Itbis },
+                { "montoTotal", Total }, { "codigoSeguridad", Codigo }, { "fechaFirma", FechaFirma }, { "items", items }
             };
             // Módulos del QR fila por fila ('1' oscuro), sin la zona de silencio.
             using (var gen = new QRCodeGenerator())
@@ -154,11 +150,7 @@ namespace Pasarela
         {
             var doc = new XmlDocument();
             try { doc.LoadXml("<r>" + xml + "</r>"); }
-            catch (XmlException)
-            {
-                try { doc.LoadXml(xml); }   // con declaración <?xml ...?>
-                catch (XmlException e) { throw new Fallo(400, "XML no válido: " + e.Message); }
-            }
+            catch (XmlException e) { throw new Fallo(400, "XML no válido: " + e.Message); }
             return doc.SelectSingleNode("//" + nombre);
         }
 

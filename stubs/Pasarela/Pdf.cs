@@ -116,24 +116,16 @@ namespace Pasarela
 
         /// <summary>
         /// alin: 0 izquierda, 1 centro, 2 derecha dentro de [x, x + w]. PdfPig escribe las fuentes
-        /// estándar con StandardEncoding, sin letras acentuadas: se dibuja la letra y encima su acento.
+        /// estándar sin letras acentuadas, así que el texto va sin acentos.
         /// </summary>
         public void Texto(string t, double x, double w, double y, double tam, bool bold, int alin)
         {
             if (p == null || t == "") return;
             var fuente = bold ? negrita : normal;
-            var pos = new List<int>();
-            var acentos = new List<string>();
-            t = Plano(t, pos, acentos);
+            t = Plano(t);
             double largo = Largo(t, tam, fuente);
-            double px = alin == 0 ? x : alin == 1 ? x + (w - largo) / 2 : x + w - largo, base_ = Alto - y - tam * 0.8;
-            var letras = p.AddText(t, tam, new PdfPoint(px, base_), fuente);
-            for (int i = 0; i < pos.Count && pos[i] < letras.Count; i++)
-            {
-                var l = letras[pos[i]];
-                double ax = l.StartBaseLine.X + (l.EndBaseLine.X - l.StartBaseLine.X - Largo(acentos[i], tam, fuente)) / 2;
-                p.AddText(acentos[i], tam, new PdfPoint(ax, base_ + (char.IsUpper(t[pos[i]]) ? tam * 0.2 : 0)), fuente);
-            }
+            double px = alin == 0 ? x : alin == 1 ? x + (w - largo) / 2 : x + w - largo;
+            p.AddText(t, tam, new PdfPoint(px, Alto - y - tam * 0.8), fuente);
         }
 
         double Largo(string t, double tam, PdfDocumentBuilder.AddedFont fuente)
@@ -142,19 +134,13 @@ namespace Pasarela
             return l.Count == 0 ? 0 : l[l.Count - 1].EndBaseLine.X;
         }
 
-        /// <summary>Letras sin acento (con la posición y el acento de cada una) y sin caracteres que la fuente no tiene.</summary>
-        static string Plano(string t, List<int> pos, List<string> acentos)
+        /// <summary>Letras sin acento y sin caracteres que la fuente no tiene.</summary>
+        static string Plano(string t)
         {
             var sb = new StringBuilder(t.Length);
             foreach (char c in t.Normalize(NormalizationForm.FormD))
             {
-                string a = c == '\u0301' ? "\u00B4" : c == '\u0303' ? "\u02DC" : c == '\u0308' ? "\u00A8" : c == '\u0300' ? "`" : null;
-                if (a != null && sb.Length > 0)
-                {
-                    pos.Add(sb.Length - 1); acentos.Add(a);
-                    if (sb[sb.Length - 1] == 'i') sb[sb.Length - 1] = '\u0131';   // i sin punto
-                }
-                else if (CharUnicodeInfo.GetUnicodeCategory(c) == UnicodeCategory.NonSpacingMark) continue;
+                if (CharUnicodeInfo.GetUnicodeCategory(c) == UnicodeCategory.NonSpacingMark) continue;
                 else if (c == '\u2014' || c == '\u2013' || c == '\u00B7') sb.Append('-');
                 else if (c == '\u2026') sb.Append("...");
                 else if (c >= 32 && c <= 126 || "\u00A1\u00BF\u00AA\u00BA\u00AB\u00BB".IndexOf(c) >= 0) sb.Append(c);

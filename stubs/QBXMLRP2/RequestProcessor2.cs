@@ -17,7 +17,7 @@ namespace QBXMLRP2Lib
     public class RequestProcessor2
     {
         const int Fail = unchecked((int)0x80004005);
-        static readonly string[] TxnTypes = { "Invoice", "SalesReceipt", "CreditMemo", "Estimate", "SalesOrder" };
+        static readonly string[] TxnTypes = { "Invoice", "SalesReceipt", "CreditMemo" };
 
         readonly string path;
         bool connected;
@@ -69,7 +69,6 @@ namespace QBXMLRP2Lib
                 else if (r.Name.EndsWith("AddRq")) changed |= Add(co, r, rs);
                 else if (r.Name.EndsWith("ModRq")) changed |= Mod(co, r, rs);
                 else Status(rs, 3, "Error", "The request " + r.Name + " is not supported.");
-                if (rs.GetAttribute("statusSeverity") == "Error" && msgs.GetAttribute("onError") == "stopOnError") break;
             }
             if (changed) Save(co);
             return "<?xml version=\"1.0\" ?>" + outDoc.DocumentElement.OuterXml;
@@ -96,7 +95,7 @@ namespace QBXMLRP2Lib
                 var copy = (XmlElement)rs.OwnerDocument.ImportNode(ret, true);
                 foreach (var c in copy.ChildNodes.OfType<XmlElement>().ToList())
                 {
-                    bool keep = c.Name.EndsWith("LineRet") || c.Name.EndsWith("LineGroupRet") ? lines
+                    bool keep = c.Name.EndsWith("LineRet") ? lines
                         : c.Name == "LinkedTxn" ? linked
                         : c.Name == "DataExtRet" ? owners.Contains(Value(c, "OwnerID") ?? "") : true;
                     if (!keep) copy.RemoveChild(c);
@@ -158,8 +157,6 @@ namespace QBXMLRP2Lib
                 return false;
             }
             var sets = mod.ChildNodes.OfType<XmlElement>().Where(c => c.Name != idName && c.Name != "EditSequence").ToList();
-            var bad = sets.FirstOrDefault(c => c.Name.EndsWith("Mod"));
-            if (bad != null) { Status(rs, 3, "Error", "Modifying " + bad.Name + " is not supported."); return false; }
             foreach (XmlElement c in sets)
             {
                 var copy = co.ImportNode(c, true);
@@ -167,7 +164,7 @@ namespace QBXMLRP2Lib
                 if (old != null) { ret.ReplaceChild(copy, old); continue; }
                 // New fields go before the links, lines and custom fields, as in QuickBooks.
                 var tail = ret.ChildNodes.OfType<XmlElement>().FirstOrDefault(x =>
-                    x.Name == "LinkedTxn" || x.Name.EndsWith("LineRet") || x.Name.EndsWith("LineGroupRet") || x.Name == "DataExtRet");
+                    x.Name == "LinkedTxn" || x.Name.EndsWith("LineRet") || x.Name == "DataExtRet");
                 if (tail != null) ret.InsertBefore(copy, tail);
                 else ret.AppendChild(copy);
             }
