@@ -102,7 +102,8 @@ namespace EcfQuickBooks
             { var p = col.Split('|'); grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = p[0], FillWeight = int.Parse(p[1]) }); }
             grid.Columns[4].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
             // Double-click previews rows that can already print and issues every other row.
-            grid.CellDoubleClick += (s, e) => { var r0 = Seleccionada(false); if (r0 == null) return; if (r0.Imprimible) Vista(); else Emitir(); };
+            // A double-click on a header (row -1) does nothing.
+            grid.CellDoubleClick += (s, e) => { if (e.RowIndex < 0) return; var r0 = Seleccionada(false); if (r0 == null) return; if (r0.Imprimible) Vista(); else Emitir(); };
 
             var barraEstado = new StatusStrip();
             barraEstado.Items.Add(estado);
