@@ -45,7 +45,10 @@ namespace EcfQuickBooks
                 using (var f = File.OpenRead(FilePath))
                     return (ArchivoStore)new XmlSerializer(typeof(ArchivoStore)).Deserialize(f);
             }
-            catch { return new ArchivoStore(); }
+            // Only a missing store is empty. One that can't be read or parsed throws, so that no
+            // Save replaces it.
+            catch (FileNotFoundException) { return new ArchivoStore(); }
+            catch (DirectoryNotFoundException) { return new ArchivoStore(); }
         }
 
         public void Save()

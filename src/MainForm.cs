@@ -405,7 +405,15 @@ namespace EcfQuickBooks
         private void CargarArchivo(bool silencioso)
         {
             cargando = true;
-            arch = ArchivoStore.Load();
+            // A store that can't be read leaves the list as it was.
+            try { arch = ArchivoStore.Load(); }
+            catch (Exception ex)
+            {
+                cargando = false;
+                estado.Text = "No se pudieron leer las transacciones importadas: " + ex.Message;
+                if (!silencioso) MessageBox.Show(this, estado.Text, "e-CF para QuickBooks", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
             string from = desde.Value.ToString("yyyy-MM-dd"), to = hasta.Value.ToString("yyyy-MM-dd");
             // Dates are compared as ordinal strings against yyyy-MM-dd bounds. The range filter
             // therefore only holds for TxnDate values stored in that same zero-padded form. Rows
@@ -463,7 +471,14 @@ namespace EcfQuickBooks
                 }
                 catch (Exception ex) { avisos.Add(ex.Message); }
             }
-            var store = ArchivoStore.Load();
+            ArchivoStore store;
+            try { store = ArchivoStore.Load(); }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, "No se importó nada: no se pudieron leer las transacciones ya importadas.\n\n" + ex.Message,
+                    "Importación", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
             store.Merge(txns, clientes);
             store.Save();
             arch = store;

@@ -64,6 +64,11 @@ namespace EcfQuickBooks.Tests
             Assert.Equal("101123456", c.Rnc);
             Assert.Equal("ventas@acme.do", c.Correo);
             Assert.Single(st.Clientes);
+
+            // Un almacén dañado no se toma por vacío: la próxima importación no lo reemplaza.
+            string ruta = Path.Combine(Config.Folder, "archivo-quickbooks.xml");
+            File.WriteAllText(ruta, File.ReadAllText(ruta).Substring(0, 300));
+            Assert.ThrowsAny<Exception>(() => ArchivoStore.Load());
         }
 
         [Fact]
