@@ -57,15 +57,15 @@ namespace EcfQuickBooks
         byte[] Send(string method, string action, object body, out string contentType)
         {
             var req = Make(method, Url(action));
-            if (body != null)
-            {
-                byte[] data = Encoding.UTF8.GetBytes(Json.Serialize(body));
-                req.ContentType = "application/json; charset=utf-8";
-                req.ContentLength = data.Length;
-                using (var s = req.GetRequestStream()) s.Write(data, 0, data.Length);
-            }
             try
             {
+                if (body != null)
+                {
+                    byte[] data = Encoding.UTF8.GetBytes(Json.Serialize(body));
+                    req.ContentType = "application/json; charset=utf-8";
+                    req.ContentLength = data.Length;
+                    using (var s = req.GetRequestStream()) s.Write(data, 0, data.Length);
+                }
                 using (var resp = (HttpWebResponse)req.GetResponse())
                 {
                     contentType = resp.ContentType;

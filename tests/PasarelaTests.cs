@@ -39,6 +39,9 @@ namespace EcfQuickBooks.Tests
             e = Assert.Throws<ApiException>(() => new EcfApi(nadie).Info());
             Assert.Equal(0, e.Status);
             Assert.StartsWith("Sin conexión con http://127.0.0.1:1", e.Message);
+            // También al enviar un cuerpo (POST).
+            e = Assert.Throws<ApiException>(() => new EcfApi(nadie).MarcarEscrito("Invoice", "1", "E310000000001"));
+            Assert.Equal(0, e.Status);
         }
     }
 }
