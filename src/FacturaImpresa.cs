@@ -89,8 +89,8 @@ namespace EcfQuickBooks
         {
             var doc = new PrintDocument { DocumentName = "Factura " + S("encf") };
 
-            // StandardPrintController prints without the page-progress dialog. Vista replaces it
-            // for preview.
+            // StandardPrintController prints without the page-progress dialog. The preview dialog
+            // renders through its own controller, and its print button prints through this one.
             doc.PrintController = new StandardPrintController();
             if (!string.IsNullOrEmpty(impresora)) doc.PrinterSettings.PrinterName = impresora;
 
@@ -375,7 +375,6 @@ namespace EcfQuickBooks
         {
             using (var doc = f.Documento(formato, impresora))
             {
-                doc.PrintController = new PreviewPrintController();
                 using (var dlg = new System.Windows.Forms.PrintPreviewDialog
                 {
                     Document = doc, Width = 900, Height = 1000, UseAntiAlias = true,
