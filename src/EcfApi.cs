@@ -118,7 +118,7 @@ namespace EcfQuickBooks
                 foreach (var r in chunk)
                     items.Add(new Dictionary<string, object> { { "txnType", r.Type }, { "txnId", r.TxnId } });
                 var resp = PostJson("estado", new Dictionary<string, object> { { "items", items } });
-                var arr = resp["items"] as ArrayList;
+                var arr = resp.ContainsKey("items") ? resp["items"] as ArrayList : null;
                 // Results are matched to rows by position, not by txnId. A short or missing
                 // "items" array leaves the remaining rows unchanged.
                 for (int i = 0; i < chunk.Count && arr != null && i < arr.Count; i++)
