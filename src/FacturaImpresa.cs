@@ -200,7 +200,7 @@ namespace EcfQuickBooks
             // Detalle
             y += 2;
             float cantL = left, descL = left + 18, precioR = right - 58, montoR = right - 28;
-            g.FillRectangle(new SolidBrush(Color.FromArgb(235, 235, 235)), left, y, right - left, 6);
+            using (var gris = new SolidBrush(Color.FromArgb(235, 235, 235))) g.FillRectangle(gris, left, y, right - left, 6);
             g.DrawString("Cant.", F9B, Brushes.Black, cantL + 1, y + 1);
             g.DrawString("Descripción", F9B, Brushes.Black, descL, y + 1);
             g.DrawString("Precio", F9B, Brushes.Black, new RectangleF(precioR, y + 1, 28, 5), R);
