@@ -551,8 +551,10 @@ namespace EcfQuickBooks
             if (r.Encf == string.Empty) { MessageBox.Show(this, "Esta transacción todavía no tiene e-NCF.", "e-CF para QuickBooks"); return; }
             // The value meant for the Other field is preferred over the bare e-NCF.
             string txt = r.ValorOther != string.Empty ? r.ValorOther : r.Encf;
-            // Clipboard errors, such as another program holding it, are ignored.
-            try { Clipboard.SetText(txt); } catch { }
+            // When the copy fails, for instance because another program holds the clipboard, the
+            // status bar says so.
+            try { Clipboard.SetText(txt); }
+            catch (Exception ex) { estado.Text = "No se pudo copiar " + txt + " al portapapeles: " + ex.Message; return; }
             estado.Text = "Copiado: " + txt + " — péguelo en el campo Other / Otro de la factura " + r.RefNumber + " en QuickBooks.";
         }
 
