@@ -77,6 +77,7 @@ namespace EcfQuickBooks
                 var resp = e.Response as HttpWebResponse;
                 if (resp == null) throw new ApiException("Sin conexión con " + cfg.Servidor + ": " + e.Message, 0);
                 string msg;
+                int status = (int)resp.StatusCode;
                 try
                 {
                     string text = Encoding.UTF8.GetString(ReadAll(resp.GetResponseStream()));
@@ -86,7 +87,9 @@ namespace EcfQuickBooks
                     msg = d != null && d.ContainsKey("error") ? Convert.ToString(d["error"]) : text;
                 }
                 catch { msg = e.Message; }
-                throw new ApiException(msg, (int)resp.StatusCode);
+                // Closing the error response gives its connection back to the pool.
+                finally { resp.Close(); }
+                throw new ApiException(msg, status);
             }
         }
 
