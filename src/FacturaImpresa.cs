@@ -303,7 +303,7 @@ namespace EcfQuickBooks
                 };
                 Action guion = () =>
                 {
-                    if (g != null) g.DrawLine(new Pen(Color.Black, 0.2f) { DashStyle = DashStyle.Dash }, left, y + 1, left + W, y + 1);
+                    if (g != null) using (var p = new Pen(Color.Black, 0.2f) { DashStyle = DashStyle.Dash }) g.DrawLine(p, left, y + 1, left + W, y + 1);
                     y += 2.5f;
                 };
                 Action<string, string, Font> fila = (a, b, f) =>
