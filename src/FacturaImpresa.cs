@@ -229,6 +229,7 @@ namespace EcfQuickBooks
             if (i < Items.Count)
             {
                 g.DrawString("Continúa en la página siguiente…", F8, Brushes.Gray, left, H - 18);
+                R.Dispose(); C.Dispose();
                 return i;
             }
 
@@ -261,6 +262,7 @@ namespace EcfQuickBooks
             g.DrawString("Código de seguridad: " + S("codigoSeguridad"), F9B, Brushes.Black, left + qrSize + 3, qrY + 9);
             g.DrawString("Fecha de firma: " + S("fechaFirma"), F9, Brushes.Black, left + qrSize + 3, qrY + 14.5f);
             g.DrawString("Verifique este comprobante en la DGII\r\nescaneando el código QR.", F8, Brushes.DimGray, left + qrSize + 3, qrY + 20);
+            R.Dispose(); C.Dispose();
             return Items.Count;
         }
 
@@ -284,14 +286,14 @@ namespace EcfQuickBooks
             // measured height matches the printed one.
             using (var bmp = new Bitmap(1, 1))
             using (var gm = Graphics.FromImage(bmp))
+            using (var C = new StringFormat { Alignment = StringAlignment.Center })
+            using (var R = new StringFormat { Alignment = StringAlignment.Far })
             {
                 Milimetros(gm);
                 Graphics gg = g ?? gm;
                 // Content is 72 mm wide, starting 4 mm from the paper edge. Subtracting the hard
                 // margin cancels the printer's origin offset.
                 float left = 4 - hardMarginMm, W = 72, y = 3;
-                var C = new StringFormat { Alignment = StringAlignment.Center };
-                var R = new StringFormat { Alignment = StringAlignment.Far };
 
                 Action<string, Font, StringFormat> linea = (t, f, sf) =>
                 {
