@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 using System.IO;
 
@@ -383,7 +384,7 @@ namespace EcfQuickBooks
                     var c = QbQueries.Customer(qb, r.CustomerListId);
                     // The QuickBooks Email field may hold several addresses separated by ';', ','
                     // or spaces; only the first is offered.
-                    if (c.Ok) email = System.Linq.Enumerable.FirstOrDefault(QbQueries.Text(c.Rs, "CustomerRet/Email").Split(new[] { ';', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries)) ?? string.Empty;
+                    if (c.Ok) email = QbQueries.Text(c.Rs, "CustomerRet/Email").Split(new[] { ';', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? string.Empty;
                 }
             }, () =>
             {
@@ -418,10 +419,10 @@ namespace EcfQuickBooks
             // Dates are compared as ordinal strings against yyyy-MM-dd bounds. The range filter
             // therefore only holds for TxnDate values stored in that same zero-padded form. Rows
             // are sorted newest first by date concatenated with RefNumber.
-            var nuevas = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(
-                System.Linq.Enumerable.OrderByDescending(System.Linq.Enumerable.Where(arch.Txns,
-                    t => string.CompareOrdinal(t.TxnDate, from) >= 0 && string.CompareOrdinal(t.TxnDate, to) <= 0), t => t.TxnDate + t.RefNumber),
-                t => new QbTxnRow { Type = t.Type, TxnId = t.TxnId, RefNumber = t.RefNumber, TxnDate = t.TxnDate, Customer = t.Customer, Total = t.Total, Arch = t, CustomerListId = string.Empty }));
+            var nuevas = arch.Txns
+                .Where(t => string.CompareOrdinal(t.TxnDate, from) >= 0 && string.CompareOrdinal(t.TxnDate, to) <= 0).OrderByDescending(t => t.TxnDate + t.RefNumber)
+                .Select(t => new QbTxnRow { Type = t.Type, TxnId = t.TxnId, RefNumber = t.RefNumber, TxnDate = t.TxnDate, Customer = t.Customer, Total = t.Total, Arch = t, CustomerListId = string.Empty })
+                .ToList();
             estado.Text = "Consultando estados en e-CF…";
             Ui.Run(this, () =>
             {
@@ -484,12 +485,12 @@ namespace EcfQuickBooks
             arch = store;
             // Distinct customers from this import are checked against the merged store, so an RNC
             // from an earlier import counts.
-            int sinRnc = System.Linq.Enumerable.Count(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Select(txns, t => t.Customer)), c =>
+            int sinRnc = txns.Select(t => t.Customer).Distinct().Count(c =>
             {
                 var k = store.Cliente(c);
                 return k == null || k.Rnc == string.Empty;
             });
-            int conProblema = System.Linq.Enumerable.Count(txns, t => t.Problema != string.Empty);
+            int conProblema = txns.Count(t => t.Problema != string.Empty);
             string detalle = string.Format("Importadas: {0} transacciones y {1} clientes con RNC o correo.", txns.Count, clientes.Count);
             if (conProblema > 0) detalle += string.Format("\n\n{0} transacciones quedan en \"Revisar archivo\" (vea la columna Detalle).", conProblema);
             if (sinRnc > 0) detalle += string.Format("\n\n{0} clientes no tienen RNC: sus facturas saldrán como consumo (E32). Para crédito fiscal (E31) importe la lista de clientes con la columna RNC.", sinRnc);
@@ -498,8 +499,8 @@ namespace EcfQuickBooks
             {
                 // These are string min and max. Unparseable dates are ignored, and the picker
                 // range only widens, never narrows.
-                string desdeArchivo = System.Linq.Enumerable.Min(txns, t => t.TxnDate);
-                string hastaArchivo = System.Linq.Enumerable.Max(txns, t => t.TxnDate);
+                string desdeArchivo = txns.Min(t => t.TxnDate);
+                string hastaArchivo = txns.Max(t => t.TxnDate);
                 DateTime d0, d1;
                 if (DateTime.TryParse(desdeArchivo, out d0) && d0 < desde.Value) desde.Value = d0;
                 if (DateTime.TryParse(hastaArchivo, out d1) && d1 > hasta.Value) hasta.Value = d1;
@@ -567,9 +568,9 @@ namespace EcfQuickBooks
         {
             var a = r.Arch;
             if (a.LinkedTxnId != string.Empty || a.NcfModificado != string.Empty) return true;
-            var cand = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(System.Linq.Enumerable.Concat(filas, new List<QbTxnRow>()), x =>
+            var cand = filas.Where(x =>
                 x.Arch != null && x.Type != "CreditMemo" && x.Encf != string.Empty && x.Imprimible &&
-                string.Equals(x.Customer, r.Customer, StringComparison.OrdinalIgnoreCase)));
+                string.Equals(x.Customer, r.Customer, StringComparison.OrdinalIgnoreCase)).ToList();
             using (var f = new Form { Text = "Nota de crédito " + r.RefNumber + " — factura que modifica", StartPosition = FormStartPosition.CenterParent, ClientSize = new Size(620, 360), Font = Ui.Fuente, MinimizeBox = false, MaximizeBox = false, FormBorderStyle = FormBorderStyle.FixedDialog })
             {
                 var etiqueta = new Label { Text = "Elija la factura de " + r.Customer + " que corrige esta nota de crédito:", Dock = DockStyle.Top, Height = 34, Padding = new Padding(10, 10, 10, 0) };
@@ -653,11 +654,11 @@ namespace EcfQuickBooks
             // The batch takes only file-mode rows that are pending and have no import problem.
             // Credit notes are included only when already linked. Rows go oldest first, by date
             // plus reference.
-            var lote = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(filas,
-                r => r.Arch != null && System.Linq.Enumerable.Contains(Pendientes, r.Estado) && r.Arch.Problema == string.Empty &&
-                     (r.Type != "CreditMemo" || r.Arch.LinkedTxnId != string.Empty || r.Arch.NcfModificado != string.Empty)), r => r.TxnDate + r.RefNumber));
+            var lote = filas.Where(
+                r => r.Arch != null && Pendientes.Contains(r.Estado) && r.Arch.Problema == string.Empty &&
+                     (r.Type != "CreditMemo" || r.Arch.LinkedTxnId != string.Empty || r.Arch.NcfModificado != string.Empty)).OrderBy(r => r.TxnDate + r.RefNumber).ToList();
             // Unlinked credit notes are counted only to tell the user to issue them one at a time.
-            int notasSinFactura = System.Linq.Enumerable.Count(filas, r => r.Arch != null && r.Type == "CreditMemo" && System.Linq.Enumerable.Contains(Pendientes, r.Estado) && r.Arch.LinkedTxnId == string.Empty && r.Arch.NcfModificado == string.Empty);
+            int notasSinFactura = filas.Count(r => r.Arch != null && r.Type == "CreditMemo" && Pendientes.Contains(r.Estado) && r.Arch.LinkedTxnId == string.Empty && r.Arch.NcfModificado == string.Empty);
             if (lote.Count == 0)
             {
                 MessageBox.Show(this, "No hay transacciones pendientes de emitir en estas fechas." +
@@ -665,7 +666,7 @@ namespace EcfQuickBooks
                 return;
             }
             if (MessageBox.Show(this, string.Format("Se emitirán {0} transacciones ({1:N2} en total) en la conexión {2}.\n\n¿Continuar?",
-                lote.Count, System.Linq.Enumerable.Sum(lote, r => r.Total), cfg.Usuario), "Emitir pendientes", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+                lote.Count, lote.Sum(r => r.Total), cfg.Usuario), "Emitir pendientes", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
 
             // These counters are filled inside the work delegate and read in the completion
             // callback.
@@ -696,7 +697,7 @@ namespace EcfQuickBooks
                 string resumen = string.Format("Emitidas: {0}. Con problema: {1}.", ok, mal);
                 if (notasSinFactura > 0) resumen += "\n\n" + notasSinFactura + " notas de crédito esperan que elija la factura que modifican (\"Emitir ahora\").";
                 // At most 15 errors are listed, with an ellipsis when there are more.
-                if (errores.Count > 0) resumen += "\n\n" + string.Join("\n", System.Linq.Enumerable.Take(errores, 15)) + (errores.Count > 15 ? "\n…" : string.Empty);
+                if (errores.Count > 0) resumen += "\n\n" + string.Join("\n", errores.Take(15)) + (errores.Count > 15 ? "\n…" : string.Empty);
                 MessageBox.Show(this, resumen, "Emitir pendientes", MessageBoxButtons.OK, mal > 0 ? MessageBoxIcon.Warning : MessageBoxIcon.Information);
             }, null);
         }
