@@ -357,14 +357,14 @@ namespace EcfQuickBooks
             Ui.Run(this, () =>
             {
                 string origen = new EcfApi(cfg).Pdf(r, cfg.FormatoPredeterminado);
-                string dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Facturas e-CF");
-                System.IO.Directory.CreateDirectory(dir);
+                string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Facturas e-CF");
+                Directory.CreateDirectory(dir);
                 // Files go to Documents\Facturas e-CF; for example, e-NCF E310000000012 in 80 mm
                 // becomes "Factura-E310000000012-80mm.pdf". An existing file is overwritten.
-                path = System.IO.Path.Combine(dir, "Factura-" + r.Encf + (cfg.FormatoPredeterminado == "80mm" ? "-80mm" : string.Empty) + ".pdf");
+                path = Path.Combine(dir, "Factura-" + r.Encf + (cfg.FormatoPredeterminado == "80mm" ? "-80mm" : string.Empty) + ".pdf");
                 // If the copy fails with an IOException, for instance because the target is open,
                 // the source PDF is opened instead.
-                try { System.IO.File.Copy(origen, path, true); } catch (System.IO.IOException) { path = origen; }
+                try { File.Copy(origen, path, true); } catch (IOException) { path = origen; }
             }, () => { Impresion.Abrir(path); estado.Text = "PDF guardado: " + path; }, null);
         }
 
