@@ -37,7 +37,6 @@ namespace EcfQuickBooks
                 // Si no se puede imprimir, se abre el PDF con su programa
                 // habitual.
                 Process.Start(new ProcessStartInfo(pdf) { UseShellExecute = true });
-                return;
             }
         }
 
