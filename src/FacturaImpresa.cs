@@ -236,7 +236,7 @@ namespace EcfQuickBooks
             g.DrawLine(Linea, left, y, right, y); y += 2;
 
             float tx = right - 85;
-            Action<string, string, Font> totalVaMas = (label, val, f) =>
+            Action<string, string, Font> total = (label, val, f) =>
             {
                 if (val == string.Empty) return;
                 g.DrawString(label, f, Brushes.Black, tx, y);
@@ -244,15 +244,15 @@ namespace EcfQuickBooks
                 y += f == F11B ? 6.5f : 4.8f;
             };
             float totalesTop = y;
-            totalVaMas("Monto gravado", S("montoGravado"), F9);
-            totalVaMas("Monto exento", S("montoExento"), F9);
-            totalVaMas("ITBIS", S("itbis"), F9);
-            totalVaMas("Propina legal (10 %)", S("propina"), F9);
-            totalVaMas("Otros impuestos", S("impuestosAdicionales"), F9);
-            totalVaMas("ITBIS retenido", S("itbisRetenido"), F9);
-            totalVaMas("ISR retenido", S("isrRetenido"), F9);
+            total("Monto gravado", S("montoGravado"), F9);
+            total("Monto exento", S("montoExento"), F9);
+            total("ITBIS", S("itbis"), F9);
+            total("Propina legal (10 %)", S("propina"), F9);
+            total("Otros impuestos", S("impuestosAdicionales"), F9);
+            total("ITBIS retenido", S("itbisRetenido"), F9);
+            total("ISR retenido", S("isrRetenido"), F9);
             g.DrawLine(Linea, tx, y, right, y); y += 1.5f;
-            totalVaMas("TOTAL", S("montoTotal"), F11B);
+            total("TOTAL", S("montoTotal"), F11B);
 
             // QR + seguridad
             float qrSize = 34;
