@@ -125,10 +125,7 @@ namespace EcfQuickBooks
                 // Results are matched to rows by position, not by txnId. A short or missing
                 // "items" array leaves the remaining rows unchanged.
                 for (int i = 0; i < chunk.Count && arr != null && i < arr.Count; i++)
-                {
-                    var d = arr[i] as Dictionary<string, object>;
-                    Apply(chunk[i], d);
-                }
+                    Apply(chunk[i], arr[i] as Dictionary<string, object>);
             }
         }
 
